@@ -36,7 +36,7 @@ namespace ServiceNowConnector
                     QlikHelper.QlikLog("Program error " + e.Message);
                     // Writes the error to Dump.txt in the working directory as well, in case the
                     // Qlik log is not reachable when startup fails.
-                    System.IO.File.WriteAllText("Dump.txt", e.Message);
+                    File.WriteAllText("Dump.txt", e.Message);
                 }
             }
             else // For local testing
@@ -100,7 +100,6 @@ namespace ServiceNowConnector
 
                 if (testGettingData)
                 {
-                    var server = new QvServiceNowServer();
                     QvServiceNowConnection testConnection = new QvServiceNowConnection();
                     testConnection.MParameters = MParameters;
 
