@@ -1,9 +1,7 @@
 using QlikView.Qvx.QvxLibrary;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.Serialization;
-using ServiceNowConnector;
 
 namespace ServiceNowConnector
 {
@@ -54,7 +52,7 @@ namespace ServiceNowConnector
                 credentials.UserName = userName;
                 credentials.Password = password;
                 
-                var resultObject = GetDataObjectList<ServiceNowConnector.ServiceNowTableDefinition.sys_db_object>(credentials, queryParameter, "sys_db_object");
+                var resultObject = GetDataObjectList<ServiceNowTableDefinition.sys_db_object>(credentials, queryParameter, "sys_db_object");
 
                 // A login that succeeds but returns no rows counts as a failure, because the user
                 // cannot list tables.
